@@ -143,7 +143,7 @@ public sealed class Wizard
             cfg.LogoPeriod = period;
             var def = ErpDetector.DefaultLogoFirmPeriod(test.Erp.LogoFirms, cfg.LogoFirm, period);
             if (!def.HasValue) { ConsoleUi.Err("Varsayılan dönem belirlenemedi"); return 4; }
-            ConsoleUi.Ok($"Varsayılan: firma {def.Value.Firm}, dönem {def.Value.Period}{(period == "auto" ? " (otomatik: en son aktif dönem)" : "")}");
+            ConsoleUi.Ok($"Varsayılan: firma {def.Value.firm}, dönem {def.Value.period}{(period == "auto" ? " (otomatik: en son aktif dönem)" : "")}");
         }
 
         // ---------- 4. Enroll + servis ----------

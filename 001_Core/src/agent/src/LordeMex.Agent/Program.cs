@@ -64,7 +64,7 @@ public static class Program
                     ConsoleUi.Err("Kod geçersiz ya da ajan kurulu değil. Paneldeki Kurulum sayfasından kodu kopyalayın.");
                     return 1;
                 }
-                if (OperatingSystem.IsWindows()) { ServiceInstaller.SendControl(ServiceControl.Reload); }
+                if (OperatingSystem.IsWindows()) { ServiceInstaller.SendControl(AgentControl.ReconnectCommand); }
                 Console.WriteLine("Yeni bağlantı kodu kaydedildi; ajan şimdi yeniden eşleşiyor.");
                 return 0;
             case "servis-yenile":

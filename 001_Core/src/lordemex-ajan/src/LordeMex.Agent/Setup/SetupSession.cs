@@ -294,7 +294,7 @@ public sealed class SetupSession
                              ?? throw new InvalidOperationException( "Panel kodu girilmedi" );
             var kp = KeyPair.Generate();
 
-            var client = new AgentClient( AgentConfig.ValidateServerUrl( cfg.ServerUrl ), _log, tofu: true );
+            var client = new AgentClient( AgentConfig.ValidateServerUrl( cfg.ServerUrl ), _log, extended: true );
 
             try
             {
@@ -351,7 +351,7 @@ public sealed class SetupSession
             if( !ServiceInstaller.IsRunning() )
                 throw new InvalidOperationException( $"Servis başlatılamadı (durum: {ServiceInstaller.State()})" );
 
-            ServiceInstaller.SendControl( AgentCommand.ReloadConfig );
+            ServiceInstaller.SendControl( AgentControl.ReconnectCommand );
             return Task.FromResult<string?>( "otomatik başlar, çökerse yeniden başlar" );
         } );
 

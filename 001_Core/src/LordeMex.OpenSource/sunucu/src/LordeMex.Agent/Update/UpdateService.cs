@@ -83,7 +83,7 @@ public sealed partial class UpdateService : BackgroundService
         }
         _log.LogError(AgentEvents.Update, "Güncelleme {To} başarısız ({Error}); {RolledBack}",
             r.To, r.Error, r.RolledBack ? "önceki sürüme dönüldü" : "geri dönüş yapılamadı");
-        StatusWriter.Shared.Update(s => { s.UpdateState = "basarisiz"; s.UpdateMessage = $"{r.To} kurulamadı, {r.From} ile devam ediliyor"; }, immediate: true);
+        StatusWriter.Shared.Update(s => { s.UpdateState = "basarisiz"; s.UpdateMessage = $"{r.To} kurulamadı, {r.From} ile devam ediliyor"; }, force: true);
     }
 
     /// <summary>Önceki güncellemelerin <c>.eski-*</c> yan dosyaları artık silinebilir.</summary>
@@ -142,7 +142,7 @@ public sealed partial class UpdateService : BackgroundService
             return $"Güncel: {AgentInfo.Version} (sunucu {m.Version})";
         }
         _log.LogInformation("Yeni sürüm var: {Version} (mevcut {Current}); indiriliyor", m.Version, AgentInfo.Version);
-        StatusWriter.Shared.Update(s => { s.UpdateState = "indiriliyor"; s.UpdateMessage = $"{m.Version} indiriliyor"; }, immediate: true);
+        StatusWriter.Shared.Update(s => { s.UpdateState = "indiriliyor"; s.UpdateMessage = $"{m.Version} indiriliyor"; }, force: true);
 
         var dir = System.IO.Path.Combine(Paths.UpdatesDir, m.Version);
         Directory.CreateDirectory(dir);
@@ -159,7 +159,7 @@ public sealed partial class UpdateService : BackgroundService
 
         // Güncelleyici servisi durdurmadan önce durum buradan yazılır; başarısızlıkta önceki duruma dönülür.
         var prevState = "baslatiliyor";
-        StatusWriter.Shared.Update(s => { prevState = s.State; s.State = "guncelleniyor"; s.UpdateState = "kuruluyor"; s.UpdateMessage = $"{m.Version} kuruluyor; servis birkaç saniye içinde yeniden başlayacak"; }, immediate: true);
+        StatusWriter.Shared.Update(s => { prevState = s.State; s.State = "guncelleniyor"; s.UpdateState = "kuruluyor"; s.UpdateMessage = $"{m.Version} kuruluyor; servis birkaç saniye içinde yeniden başlayacak"; }, force: true);
 
         _log.LogInformation("Güncelleyici başlatılıyor: {Version}", m.Version);
         var psi = new ProcessStartInfo(newExe)
@@ -192,7 +192,7 @@ public sealed partial class UpdateService : BackgroundService
             {
                 s.State = prevState; s.StateText = AgentStatus.TextFor(prevState);
                 s.UpdateState = "basarisiz"; s.UpdateMessage = $"{m.Version} kurulamadı, {AgentInfo.Version} ile devam ediliyor";
-            }, immediate: true);
+            }, force: true);
             return $"Güncelleyici {m.Version} başarısız (çıkış kodu {code}); sürüm atlanacak";
         }
         return $"Güncelleyici başlatıldı: {m.Version}";
