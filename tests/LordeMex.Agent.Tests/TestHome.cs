@@ -27,3 +27,45 @@ public abstract class TestHome : IDisposable
         finally { Console.SetOut(prev); }
     }
 }
+
+/// <summary>stubs/ altındaki bir stand-in'i ayrı süreç olarak, boş bir loopback portunda başlatır.</summary>
+public sealed class StubProcess : IDisposable
+{
+    public int Port { get; } = FreePort();
+    private readonly System.Diagnostics.Process _p;
+
+    public StubProcess(string name, params string[] args)
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "SolvaNo.sln"))) dir = Path.GetDirectoryName(dir)!;
+        var dll = Directory.GetFiles(Path.Combine(dir, "stubs"), name + ".dll", SearchOption.AllDirectories)
+            .Where(f => f.Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar))
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { dll, "--port", Port.ToString() }.Concat(args)) psi.ArgumentList.Add(a);
+        _p = System.Diagnostics.Process.Start(psi)!;
+        _p.BeginOutputReadLine();
+        _p.BeginErrorReadLine();
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", Port); return; }
+            catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+        }
+        throw new TimeoutException(name + " başlamadı");
+    }
+
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        try { _p.Kill(entireProcessTree: true); _p.WaitForExit(5000); } catch { }
+        _p.Dispose();
+    }
+}

@@ -25,7 +25,7 @@ public sealed class AgentEvent
 public sealed class EventReporter(string? path = null)
 {
     private const int MaxQueued = 200;
-    private readonly string _path = path ?? Paths.EventsQueueFile;
+    private string QueuePath => path ?? Paths.EventsQueueFile;
 
     public static EventReporter Shared { get; } = new();
 
@@ -57,12 +57,12 @@ public sealed class EventReporter(string? path = null)
     /// <summary>Kuyruk dosyası süreçler arasında kilitlenerek okunup yazılır.</summary>
     private void WithQueue(Func<List<AgentEvent>, bool> change)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(QueuePath))!);
         for (var attempt = 0; ; attempt++)
         {
             try
             {
-                using var fs = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                using var fs = new FileStream(QueuePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 List<AgentEvent> list;
                 try { list = fs.Length == 0 ? [] : JsonSerializer.Deserialize<List<AgentEvent>>(fs) ?? []; }
                 catch (JsonException) { list = []; }
