@@ -32,7 +32,8 @@ app.Map("/agent", async ctx =>
 {
     if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
     using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-    await hub.RunAsync(ws, ctx.RequestAborted);
+    using var end = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
+    await hub.RunAsync(ws, end.Token);
 });
 app.MapGet("/control/agents", hub.List);
 app.MapPost("/control/agents/{id:long}/send", async (long id, JsonObject msg) =>
@@ -85,7 +86,7 @@ sealed class Hub
         if (dataDir is not null) { Directory.CreateDirectory(dataDir); _file = Path.Combine(dataDir, "hub.json"); }
         _data = _file is not null && File.Exists(_file)
             ? JsonNode.Parse(File.ReadAllText(_file))!.AsObject()
-            : new JsonObject { ["next_id"] = 0, ["agents"] = new JsonObject(), ["codes"] = new JsonArray(), ["used_codes"] = new JsonArray() };
+            : new JsonObject { ["next_id"] = 0L, ["agents"] = new JsonObject(), ["codes"] = new JsonArray(), ["used_codes"] = new JsonArray() };
         foreach (var c in codes) AddCode(c);
     }
 
