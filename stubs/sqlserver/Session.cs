@@ -171,8 +171,9 @@ public sealed class Session(StubServer server, TcpClient tcp)
         c.CreateFunction("DB_NAME", () => _db);
         c.CreateFunction("IS_SRVROLEMEMBER", (string r) => _who.Has(r) ? 1L : 0L);
         c.CreateFunction("IS_SRVROLEMEMBER", (string r, string login) => St.FindLogin(login) is { } l ? (l.Has(r) ? 1L : 0L) : (long?)null);
-        c.CreateFunction("IS_MEMBER", (string r) =>
-            _who.Sysadmin || (St.UserOf(_db, _who.Name) is { } u && St.InRole(_db, u, r)) ? 1L : 0L);
+        c.CreateFunction("IS_MEMBER", (string r) => (_who.Sysadmin
+            ? r.Equals("db_owner", StringComparison.OrdinalIgnoreCase) || r.Equals("public", StringComparison.OrdinalIgnoreCase)
+            : St.UserOf(_db, _who.Name) is { } u && St.InRole(_db, u, r)) ? 1L : 0L);
         c.CreateFunction("IS_ROLEMEMBER", (string r, string user) =>
             St.Users(_db).Any(u => u.Name.Equals(user, StringComparison.OrdinalIgnoreCase)) ? (St.InRole(_db, user, r) ? 1L : 0L) : (long?)null);
         c.CreateFunction("HAS_PERMS_BY_NAME", (string? sec, string? cls, string perm) => St.HasPerms(_who, _db, sec, cls, perm));
