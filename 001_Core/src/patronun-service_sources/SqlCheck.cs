@@ -26,8 +26,8 @@ public static class SqlCheck
     /// </summary>
     public static async Task<PermissionReport> PermissionsAsync(SqlConnection conn, CancellationToken ct)
     {
-        await using var cmd = new SqlCommand(PermSql, conn) { CommandTimeout = 15 };
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var cmd = new SqlCommand(PermSql, conn) { CommandTimeout = 15 };
+        using var r = await cmd.ExecuteReaderAsync(ct);
         await r.ReadAsync(ct);
         static bool Flag(int i, SqlDataReader r) => !r.IsDBNull(i) && Convert.ToInt32(r.GetValue(i)) == 1;
         return new PermissionReport(
@@ -42,12 +42,12 @@ public static class SqlCheck
     /// </summary>
     public static async Task<List<string>> DatabasesAsync(SqlSettings s, CancellationToken ct)
     {
-        await using var conn = new SqlConnection(s.BuildConnectionString("master"));
+        using var conn = new SqlConnection(s.BuildConnectionString("master"));
         await conn.OpenAsync(ct);
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             "SELECT name FROM sys.databases WHERE database_id > 4 AND state = 0 AND HAS_DBACCESS(name) = 1 ORDER BY name", conn)
         { CommandTimeout = 15 };
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var r = await cmd.ExecuteReaderAsync(ct);
         var list = new List<string>();
         while (await r.ReadAsync(ct)) list.Add(r.GetString(0));
         return list;
@@ -55,7 +55,7 @@ public static class SqlCheck
 
     public static async Task<Result> TestAsync(SqlSettings s, CancellationToken ct)
     {
-        await using var conn = new SqlConnection(s.BuildConnectionString(null));
+        using var conn = new SqlConnection(s.BuildConnectionString(null));
         await conn.OpenAsync(ct);
         var perms = await PermissionsAsync(conn, ct);
         var erp = await ErpDetector.DetectAsync(conn, ct);

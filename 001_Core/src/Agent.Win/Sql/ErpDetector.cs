@@ -20,8 +20,8 @@ public static class ErpDetector
     {
         string db, version;
         int lg, logo, nebim;
-        await using (var cmd = new SqlCommand(SignatureSql, conn) { CommandTimeout = 30 })
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
+        using (var cmd = new SqlCommand(SignatureSql, conn) { CommandTimeout = 30 })
+        using (var r = await cmd.ExecuteReaderAsync(ct))
         {
             await r.ReadAsync(ct);
             db = r.GetString(0);
@@ -39,8 +39,8 @@ public static class ErpDetector
     public static async Task<IReadOnlyList<LogoFirm>> LoadLogoFirmsAsync(SqlConnection conn, CancellationToken ct)
     {
         var periods = new List<(int Firm, LogoPeriod Period)>();
-        await using (var cmd = new SqlCommand("SELECT FIRMNR, NR, ACTIVE, BEGDATE, ENDDATE FROM L_CAPIPERIOD ORDER BY FIRMNR, NR", conn) { CommandTimeout = 30 })
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
+        using (var cmd = new SqlCommand("SELECT FIRMNR, NR, ACTIVE, BEGDATE, ENDDATE FROM L_CAPIPERIOD ORDER BY FIRMNR, NR", conn) { CommandTimeout = 30 })
+        using (var r = await cmd.ExecuteReaderAsync(ct))
             while (await r.ReadAsync(ct))
                 periods.Add((Convert.ToInt32(r.GetValue(0)), new LogoPeriod(
                     Convert.ToInt32(r.GetValue(1)).ToString("00"),
@@ -49,8 +49,8 @@ public static class ErpDetector
                     r.IsDBNull(4) ? null : r.GetDateTime(4))));
 
         var firms = new List<LogoFirm>();
-        await using (var cmd = new SqlCommand("SELECT NR, NAME FROM L_CAPIFIRM ORDER BY NR", conn) { CommandTimeout = 30 })
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
+        using (var cmd = new SqlCommand("SELECT NR, NAME FROM L_CAPIFIRM ORDER BY NR", conn) { CommandTimeout = 30 })
+        using (var r = await cmd.ExecuteReaderAsync(ct))
             while (await r.ReadAsync(ct))
             {
                 var nr = Convert.ToInt32(r.GetValue(0));
@@ -69,8 +69,8 @@ public static class ErpDetector
             ORDER BY o.OfficeCode
             """;
         var list = new List<(string, string)>();
-        await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 30 };
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 30 };
+        using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct)) list.Add((r.GetString(0), r.GetString(1)));
         return list;
     }

@@ -71,7 +71,7 @@ public sealed class AgentClient(Uri url, ILogger log, bool extended = false) : I
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(message);
         await _sendLock.WaitAsync(ct);
-        try { await _ws.SendAsync(bytes, WebSocketMessageType.Text, true, ct); }
+        try { await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct); }
         finally { _sendLock.Release(); }
     }
 
@@ -82,7 +82,7 @@ public sealed class AgentClient(Uri url, ILogger log, bool extended = false) : I
         using var ms = new MemoryStream();
         while (true)
         {
-            var r = await _ws.ReceiveAsync(buffer, ct);
+            var r = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
             if (r.MessageType == WebSocketMessageType.Close) return null;
             ms.Write(buffer, 0, r.Count);
             if (r.EndOfMessage) return JsonSerializer.Deserialize<JsonElement>(ms.ToArray());

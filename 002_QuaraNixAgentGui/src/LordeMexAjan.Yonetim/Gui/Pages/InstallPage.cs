@@ -71,9 +71,9 @@ internal sealed class InstallPage : WizardPage
         var b = Host.Backend;
         string pass = b.Mode switch
         {
-            CredentialMode.CreateReadOnly =>
+            CredentialMode.AutoReadOnlyLogin =>
                 "Yalnız okuma yetkili \"lordemex_okuma\" kullanıcısı otomatik oluşturulacak (rastgele güçlü parola)",
-            CredentialMode.LegacyAgentLogin =>
+            CredentialMode.ServiceAccount =>
                 "Ajan servisi (Yerel Sistem hesabı) için yalnız okuma yetkisi verilecek",
             _ => "Girdiğiniz SQL kullanıcısı kullanılacak"
         };

@@ -56,7 +56,7 @@ public static class SqlProvisioner
 
     static async Task<object?> ScalarAsync(SqlConnection conn, string sql, CancellationToken ct, string? name = null)
     {
-        await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 30 };
+        using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 30 };
         if (name is not null) cmd.Parameters.Add(new SqlParameter("@n", System.Data.SqlDbType.NVarChar, 128) { Value = name });
         var v = await cmd.ExecuteScalarAsync(ct);
         return v is DBNull ? null : v;
@@ -73,9 +73,9 @@ public static class SqlProvisioner
                    CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128)),
                    CAST(SERVERPROPERTY('ServerName') AS nvarchar(256))
             """;
-        await using var conn = await OpenAsync(cs, ct);
-        await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 15 };
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var conn = await OpenAsync(cs, ct);
+        using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 15 };
+        using var r = await cmd.ExecuteReaderAsync(ct);
         await r.ReadAsync(ct);
         bool Flag(int i) => !r.IsDBNull(i) && Convert.ToInt32(r.GetValue(i)) == 1;
         var version = r.IsDBNull(5) ? "" : r.GetString(5);
@@ -87,11 +87,11 @@ public static class SqlProvisioner
     public static async Task<List<DbInfo>> ListDatabasesAsync(SqlConnectionStringBuilder cs, CancellationToken ct)
     {
         var names = new List<(string Name, bool CanGrant)>();
-        await using (var conn = await OpenAsync(For(cs, "master"), ct))
-        await using (var cmd = new SqlCommand(
+        using (var conn = await OpenAsync(For(cs, "master"), ct))
+        using (var cmd = new SqlCommand(
             "SELECT name, HAS_PERMS_BY_NAME(name, 'DATABASE', 'ALTER ANY USER') FROM sys.databases WHERE database_id > 4 AND state = 0 AND HAS_DBACCESS(name) = 1 ORDER BY name", conn)
             { CommandTimeout = 15 })
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
+        using (var r = await cmd.ExecuteReaderAsync(ct))
             while (await r.ReadAsync(ct))
                 names.Add((r.GetString(0), !r.IsDBNull(1) && Convert.ToInt32(r.GetValue(1)) == 1));
 
@@ -101,7 +101,7 @@ public static class SqlProvisioner
             string? erp = null;
             try
             {
-                await using var conn = await OpenAsync(For(cs, name), ct);
+                using var conn = await OpenAsync(For(cs, name), ct);
                 erp = (await ErpDetector.DetectAsync(conn, ct)).ErpType;
             }
             catch (SqlException) { /* açılamayan veritabanı ERP'siz görünür */ }
@@ -119,7 +119,7 @@ public static class SqlProvisioner
     {
         password ??= RandomPassword();
         bool existed;
-        await using (var master = await OpenAsync(For(cs, "master"), ct))
+        using (var master = await OpenAsync(For(cs, "master"), ct))
         {
             existed = Convert.ToInt32(await ScalarAsync(master, "SELECT COUNT(*) FROM sys.server_principals WHERE name = @n", ct, login)) > 0;
             var pw = "N'" + password.Replace("'", "''") + "'";
@@ -135,7 +135,7 @@ public static class SqlProvisioner
         {
             InitialCatalog = database, IntegratedSecurity = false, UserID = login, Password = password, Pooling = false,
         };
-        await using var conn = await OpenAsync(check, ct);
+        using var conn = await OpenAsync(check, ct);
         var perms = await SqlCheck.PermissionsAsync(conn, ct);
         if (!perms.CanSelect)
             throw new InvalidOperationException($"{login} ile bağlanıldı ama {database} veritabanında SELECT yetkisi görünmüyor.");
@@ -152,7 +152,7 @@ public static class SqlProvisioner
     {
         log ??= _ => { };
         bool sysadmin;
-        await using (var master = await OpenAsync(For(cs, "master"), ct))
+        using (var master = await OpenAsync(For(cs, "master"), ct))
         {
             if (Convert.ToInt32(await ScalarAsync(master, "SELECT COUNT(*) FROM sys.server_principals WHERE name = @n", ct, account)) == 0)
             {
@@ -164,10 +164,10 @@ public static class SqlProvisioner
 
         await GrantReaderAsync(cs, database, account, log, ct);
 
-        await using var conn = await OpenAsync(For(cs, database), ct);
-        await using var cmd = new SqlCommand("SELECT IS_ROLEMEMBER('db_owner', @n), IS_ROLEMEMBER('db_datawriter', @n)", conn) { CommandTimeout = 30 };
+        using var conn = await OpenAsync(For(cs, database), ct);
+        using var cmd = new SqlCommand("SELECT IS_ROLEMEMBER('db_owner', @n), IS_ROLEMEMBER('db_datawriter', @n)", conn) { CommandTimeout = 30 };
         cmd.Parameters.Add(new SqlParameter("@n", System.Data.SqlDbType.NVarChar, 128) { Value = account });
-        await using var r = await cmd.ExecuteReaderAsync(ct);
+        using var r = await cmd.ExecuteReaderAsync(ct);
         await r.ReadAsync(ct);
         var writer = Enumerable.Range(0, 2).Any(i => !r.IsDBNull(i) && Convert.ToInt32(r.GetValue(i)) == 1);
         return new ServiceAccountResult(account, sysadmin || writer);
@@ -176,7 +176,7 @@ public static class SqlProvisioner
     /// <summary>Veritabanında girişin kullanıcısı yoksa açılır; db_datareader rolüne eklenir.</summary>
     static async Task GrantReaderAsync(SqlConnectionStringBuilder cs, string database, string login, Action<string> log, CancellationToken ct)
     {
-        await using var db = await OpenAsync(For(cs, database), ct);
+        using var db = await OpenAsync(For(cs, database), ct);
         if (Convert.ToInt32(await ScalarAsync(db, "SELECT COUNT(*) FROM sys.database_principals WHERE name = @n", ct, login)) == 0)
         {
             await ScalarAsync(db, $"CREATE USER {Q(login)} FOR LOGIN {Q(login)}", ct);

@@ -32,17 +32,17 @@ public sealed class SqlExecutor(Func<string> connectionString)
     public async Task<QueryResult> RunAsync(string sql, IEnumerable<SqlParameter> parameters, int timeoutS, int maxRows, CancellationToken ct)
     {
         var sw = Stopwatch.StartNew();
-        await using var conn = await OpenAsync(ct);
-        await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.ReadUncommitted, ct);
+        using var conn = await OpenAsync(ct);
+        using var tx = (SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.ReadUncommitted, ct);
         var res = new QueryResult();
         try
         {
-            await using var cmd = new SqlCommand(sql, conn, tx) { CommandTimeout = timeoutS, CommandType = CommandType.Text };
+            using var cmd = new SqlCommand(sql, conn, tx) { CommandTimeout = timeoutS, CommandType = CommandType.Text };
             foreach (var p in parameters) cmd.Parameters.Add(p);
 
             try
             {
-                await using var r = await cmd.ExecuteReaderAsync(CommandBehavior.SingleResult, ct);
+                using var r = await cmd.ExecuteReaderAsync(CommandBehavior.SingleResult, ct);
                 for (var i = 0; i < r.FieldCount; i++) { res.Columns.Add(r.GetName(i)); res.ColumnTypes.Add(r.GetDataTypeName(i)); }
                 while (await r.ReadAsync(ct))
                 {

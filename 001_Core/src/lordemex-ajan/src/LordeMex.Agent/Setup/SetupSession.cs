@@ -159,7 +159,7 @@ public sealed class SetupSession
     {
         Database = db;
 
-        await using var conn = new SqlConnection( AdminCs( db ).ConnectionString );
+        using var conn = new SqlConnection( AdminCs( db ).ConnectionString );
         await conn.OpenAsync( ct );
         Erp = await ErpDetector.DetectAsync( conn, ct );
 
@@ -172,7 +172,7 @@ public sealed class SetupSession
     /// <summary>Teşhis özeti. Nebim'de şirketler de okunur.</summary>
     public async Task<string> DescribeAsync( string db, CancellationToken ct )
     {
-        await using var conn = new SqlConnection( AdminCs( db ).ConnectionString );
+        using var conn = new SqlConnection( AdminCs( db ).ConnectionString );
         await conn.OpenAsync( ct );
 
         var erp = await ErpDetector.DetectAsync( conn, ct );
@@ -269,7 +269,7 @@ public sealed class SetupSession
                 Scrubber.RegisterSecret( ExistingPassword );
                 cfg.SqlUserOrigin = "elle";
 
-                await using var conn = new SqlConnection( sql.BuildConnectionString() );
+                using var conn = new SqlConnection( sql.BuildConnectionString() );
                 await conn.OpenAsync( ct );
                 var report = await SqlCheck.PermissionsAsync( conn, ct );
 

@@ -137,7 +137,7 @@ internal sealed class DatabasePage : WizardPage
                 _firm.SelectedIndex = pick;
                 _firm.Visible = _firmLabel.Visible = true;
             }
-            if (Host.Backend.Mode == CredentialMode.AutoCreate && !db.CanGrant)
+            if (Host.Backend.Mode == CredentialMode.AutoReadOnlyLogin && !db.CanGrant)
                 _info.Show("Bu hesabın bu veritabanında kullanıcı oluşturma yetkisi görünmüyor; kurulumda hata alırsanız sa ile tekrar deneyin.", Callout.Kind.Warning);
         }
         catch (Exception ex)

@@ -23,8 +23,8 @@ public sealed partial class UpdateService
                 using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
                 resp.EnsureSuccessStatusCode();
                 var append = have > 0 && resp.StatusCode == HttpStatusCode.PartialContent;
-                await using var src = await resp.Content.ReadAsStreamAsync(ct);
-                await using var dst = new FileStream(part, append ? FileMode.Append : FileMode.Create, FileAccess.Write);
+                using var src = await resp.Content.ReadAsStreamAsync(ct);
+                using var dst = new FileStream(part, append ? FileMode.Append : FileMode.Create, FileAccess.Write);
                 var buf = new byte[81920];
                 int n;
                 while ((n = await src.ReadAsync(buf, ct)) > 0 && dst.Length <= pkg.Size)

@@ -234,7 +234,7 @@ public sealed partial class UpdateService : BackgroundService
 
     internal static async Task<string> Sha256FileAsync(string path, CancellationToken ct)
     {
-        await using var fs = File.OpenRead(path);
+        using var fs = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
