@@ -64,8 +64,8 @@ public sealed class AgentRunner(ILogger<AgentRunner> log) : BackgroundService
                     log.LogWarning("Sunucu bağlantısı kurulamadı ya da koptu: {Message}; {Seconds} sn sonra yeniden denenecek",
                         e.Message, (int)wait.TotalSeconds);
                     Status.SetState(AgentStatus.Connecting, e.Message);
-                    Status.Update(s => s.NextRetryAt = DateTimeOffset.Now + wait);
                 }
+                Status.Update(s => s.NextRetryAt = DateTimeOffset.Now + wait);
                 await WaitAsync(wait, reconnect, stop);
             }
         }
