@@ -46,7 +46,10 @@ public sealed class Session(StubServer server, TcpClient tcp)
                     Send(w);
                 }
         }
-        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException) { }
+        catch (Exception e)
+        {
+            if (e is not (IOException or SocketException or ObjectDisposedException)) Console.Error.WriteLine($"Bağlantı kapatıldı: {e.Message}");
+        }
         finally { _conn?.Dispose(); }
     }
 
