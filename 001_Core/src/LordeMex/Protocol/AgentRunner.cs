@@ -18,6 +18,7 @@ public sealed class AgentRunner(ILogger<AgentRunner> log) : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stop)
     {
+        log.LogInformation("LordeMex Ajanı {Version} başlatıldı ({Home})", AgentInfo.Version, Paths.Home);
         try
         {
             while (!stop.IsCancellationRequested)
