@@ -72,6 +72,24 @@ public sealed class CliCommandTests : TestHome
         Assert.Equal(0, (await Cli("kaldir", "--temizle")).Code);
         Assert.False(Directory.Exists(Home));
     }
+    [Fact]
+    public async Task Run_without_config_waits_for_setup_and_stops_on_ctrl_c()
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, Environment = { ["PP_AGENT_HOME"] = Home } };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SolvaNo.dll"));
+        psi.ArgumentList.Add("calistir");
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        for (var i = 0; i < 100 && AgentStatus.TryRead()?.State != AgentStatus.NotConfigured; i++) await Task.Delay(100);
+        Assert.Equal(AgentStatus.NotConfigured, AgentStatus.TryRead()?.State);
+
+        System.Diagnostics.Process.Start("kill", ["-INT", p.Id.ToString()])!.WaitForExit();
+        Assert.True(p.WaitForExit(20_000));
+        Assert.Equal(0, p.ExitCode);
+        Assert.Equal(AgentStatus.Stopped, AgentStatus.TryRead()?.State);
+        Assert.NotEmpty(Directory.GetFiles(Paths.LogDir, "ajan-*.log"));
+        Assert.Contains("başlatıldı", await output);
+    }
 }
 
 public sealed class CoreRulesTests : TestHome
