@@ -188,7 +188,9 @@ internal sealed class SqlServerPage : WizardPage
                         _pass.Clear();
                         return true;
                     }
-                    ShowError(r.Message);
+                    // Alttaki hata kutusu parola alanını örterdi: hata, uyarının yerinde gösterilir.
+                    _note.Show(r.Message, Callout.Kind.Error);
+                    SetPhase(Phase.Admin);
                     return false;
                 }
 
