@@ -54,6 +54,10 @@ public sealed class EventReporter(string? path = null)
         return taken;
     }
 
+    /// <summary>Gönderilemeyen olayları kuyruğun başına geri koyar.</summary>
+    public void Return(List<AgentEvent> events) =>
+        WithQueue(list => { list.InsertRange(0, events); if (list.Count > MaxQueued) list.RemoveRange(MaxQueued, list.Count - MaxQueued); return true; });
+
     /// <summary>Kuyruk dosyası süreçler arasında kilitlenerek okunup yazılır.</summary>
     private void WithQueue(Func<List<AgentEvent>, bool> change)
     {

@@ -181,7 +181,10 @@ public sealed class AgentRunner(ILogger<AgentRunner> log) : BackgroundService
                 // Başka süreçlerin (GUI, güncelleyici) kuyruğa yazdıkları da bu turda gider.
                 var events = EventReporter.Shared.TakeAll();
                 if (events.Count > 0)
-                    await client.SendAsync(new Dictionary<string, object?> { ["type"] = "events", ["events"] = events }, session.Token);
+                {
+                    try { await client.SendAsync(new Dictionary<string, object?> { ["type"] = "events", ["events"] = events }, session.Token); }
+                    catch { EventReporter.Shared.Return(events); throw; }   // gönderilemeyenler kuyruğa geri döner
+                }
                 await wake.WaitAsync(TimeSpan.FromSeconds(30), session.Token);
             }
         }
