@@ -10,8 +10,7 @@ namespace LordeMex.Agent.Gui.Ui;
 internal static class GuiActions
 {
     /// <summary>Çalışan yönetim exe'sinin yolu.</summary>
-    public static string ExePath => Environment.ProcessPath
-                                    ?? Path.Combine(AppContext.BaseDirectory, "CysaRa.exe");
+    public static string ExePath => Application.ExecutablePath; // Mono'da süreç yolu mono'nun kendisi olurdu
 
     public static bool IsAdmin()
     {

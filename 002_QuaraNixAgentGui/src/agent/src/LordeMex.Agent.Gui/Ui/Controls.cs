@@ -20,6 +20,8 @@ internal sealed class FlatButton : Button
         ForeColor = primary ? Color.White : Theme.Navy;
         FlatAppearance.BorderSize = outline || primary ? 1 : 0;
         FlatAppearance.BorderColor = primary ? Theme.Orange : Theme.Border;
+        // Metin değişip genişlik değişince yanındaki düğmeler yeniden yerleşsin.
+        SizeChanged += (_, _) => Parent?.PerformLayout();
     }
 }
 
