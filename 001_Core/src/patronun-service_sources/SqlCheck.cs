@@ -68,7 +68,6 @@ public static class SqlCheck
         18456 => "Kullanıcı adı veya parola hatalı (SQL hata 18456). SQL Server'da 'SQL Server and Windows Authentication mode' açık olmalı.",
         4060 => "Veritabanı bulunamadı ya da bu kullanıcının erişimi yok (4060).",
         -1 or 2 or 26 or 53 => "SQL Server'a ulaşılamadı. Sunucu adı/örnek adı (ör. SUNUCU\\LOGO), SQL Browser servisi ve TCP/IP protokolünü kontrol edin.",
-        // Yalnız ilk cümle: bazı iletiler (ör. Mono'da Kerberos) ardından açıklama ve yığın dökümü taşıyor.
-        _ => $"SQL hata {e.Number}: {e.Message.Split('\n')[0].Split(new[] { ". " }, 2, StringSplitOptions.None)[0].TrimEnd('.')}.",
+        _ => $"SQL hata {e.Number}: {e.Message}",
     };
 }

@@ -188,9 +188,7 @@ internal sealed class SqlServerPage : WizardPage
                         _pass.Clear();
                         return true;
                     }
-                    // Alttaki hata kutusu parola alanını örterdi: hata, uyarının yerinde gösterilir.
-                    _note.Show(r.Message, Callout.Kind.Error);
-                    SetPhase(Phase.Admin);
+                    ShowError(r.Message);
                     return false;
                 }
 

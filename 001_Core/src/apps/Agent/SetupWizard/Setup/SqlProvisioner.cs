@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Data.SqlClient;
+using LordeMex.Agent.Diagnostics;
 using LordeMex.Agent.Core;
 using LordeMex.Agent.Sql;
 
@@ -197,5 +198,8 @@ public static class SqlProvisioner
         return new string(chars);
     }
 
-    public static string Friendly(Exception e) => e is SqlException s ? SqlCheck.Friendly(s) : e.Message;
+    /// <summary>Sihirbazın dar kutularında gösterilecek ileti: ilk satır, en çok 160 karakter (bazı sürücü
+    /// iletileri — Mono'da Kerberos gibi — ardından açıklama ve yığın dökümü taşır).</summary>
+    public static string Friendly(Exception e) =>
+        Scrubber.Scrub((e is SqlException s ? SqlCheck.Friendly(s) : e.Message).Split('\n')[0].TrimEnd(), 160);
 }
