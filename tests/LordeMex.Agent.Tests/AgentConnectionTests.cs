@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -17,7 +16,7 @@ public sealed class HubProcess : IDisposable
     public string Url => $"ws://127.0.0.1:{Port}/agent";
     private readonly string _data = Directory.CreateTempSubdirectory("hub-").FullName;
     private readonly HttpClient _http = new();
-    private Process? _p;
+    private StubProcess? _p;
 
     public HubProcess(params string[] codes)
     {
@@ -25,29 +24,11 @@ public sealed class HubProcess : IDisposable
         Start(codes);
     }
 
-    public void Start(params string[] codes)
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "SolvaNo.sln"))) dir = Path.GetDirectoryName(dir)!;
-        var dll = Directory.GetFiles(Path.Combine(dir, "stubs", "hub", "bin"), "HubStub.dll", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var a in new[] { dll, "--port", Port.ToString(), "--data", _data, "--codes", string.Join(',', codes) })
-            psi.ArgumentList.Add(a);
-        _p = Process.Start(psi)!;
-        _p.BeginOutputReadLine();
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", Port); return; }
-            catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
-        }
-        throw new TimeoutException("hub başlamadı");
-    }
+    public void Start(params string[] codes) =>
+        _p = new StubProcess("HubStub", Port, "--data", _data, "--codes", string.Join(',', codes));
 
     public void Stop()
     {
-        _p?.Kill(entireProcessTree: true);
-        _p?.WaitForExit(5000);
         _p?.Dispose();
         _p = null;
     }

@@ -31,11 +31,14 @@ public abstract class TestHome : IDisposable
 /// <summary>stubs/ altındaki bir stand-in'i ayrı süreç olarak, boş bir loopback portunda başlatır.</summary>
 public sealed class StubProcess : IDisposable
 {
-    public int Port { get; } = FreePort();
+    public int Port { get; }
     private readonly System.Diagnostics.Process _p;
 
-    public StubProcess(string name, params string[] args)
+    public StubProcess(string name, params string[] args) : this(name, FreePort(), args) { }
+
+    public StubProcess(string name, int port, params string[] args)
     {
+        Port = port;
         var dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "SolvaNo.sln"))) dir = Path.GetDirectoryName(dir)!;
         var dll = Directory.GetFiles(Path.Combine(dir, "stubs"), name + ".dll", SearchOption.AllDirectories)
