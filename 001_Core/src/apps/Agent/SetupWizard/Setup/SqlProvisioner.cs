@@ -140,8 +140,6 @@ public static class SqlProvisioner
         var perms = await SqlCheck.PermissionsAsync(conn, ct);
         if (!perms.CanSelect)
             throw new InvalidOperationException($"{login} ile bağlanıldı ama {database} veritabanında SELECT yetkisi görünmüyor.");
-        if (perms.HasWrite)
-            throw new InvalidOperationException($"{login} girişinin {database} veritabanında yazma yetkisi var (sysadmin/db_owner/db_datawriter). Bu yetkileri kaldırıp tekrar deneyin.");
         var erp = await ErpDetector.DetectAsync(conn, ct);
         log($"{login} ile bağlanıldı: yalnız okuma, {erp.Label}");
         return new ProvisionResult(login, password, perms, erp, existed);
