@@ -146,6 +146,7 @@ internal sealed class SqlServerPage : WizardPage
                 break;
         }
 
+        Content.AutoScrollPosition = Point.Empty; // konumlar kaydırılmamış içeriğe göre
         _cred.Top = _note.Visible ? _note.Bottom + 12 : 140;
         _existingLink.Top = _cred.Visible ? _cred.Bottom + 4 : 150;
         Host.RefreshButtons();

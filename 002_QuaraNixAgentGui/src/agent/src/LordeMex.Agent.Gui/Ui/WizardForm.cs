@@ -207,7 +207,7 @@ internal abstract class WizardPage : UserControl
         TitleLabel = new Label { Text = title, Font = Theme.H1, ForeColor = Theme.Navy, Dock = DockStyle.Top, Height = 38 };
         SubtitleLabel = new Label { Text = subtitle, Font = Theme.Body, ForeColor = Theme.Muted, Dock = DockStyle.Top, Height = 44 };
         ErrorBox = new Callout("", Callout.Kind.Error) { Dock = DockStyle.Bottom, Visible = false };
-        Content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 6, 0, 0) };
+        Content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 6, 0, 0), AutoScroll = true };
 
         Controls.Add(Content);
         Controls.Add(ErrorBox);
