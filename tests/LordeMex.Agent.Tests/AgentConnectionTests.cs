@@ -187,7 +187,7 @@ public sealed class AgentConnectionTests : TestHome
     [Fact]
     public async Task Queued_and_logged_events_reach_hub_and_queue_empties()
     {
-        new EventReporter(Paths.EventsQueueFile).Report("error", "gui", "baska_surec", "GUI olayı");
+        new EventReporter().Report("error", "gui", "baska_surec", "GUI olayı");
         await Run(_code);
         await Connected();
         _logs.CreateLogger("Deneme").LogWarning("Ajan uyarısı");

@@ -22,10 +22,10 @@ public sealed class AgentEvent
 
 /// <summary>Olaylar bekleyen-olaylar.json kuyruğunda bekler (GUI ve güncelleyici de yazar);
 /// sunucuya bağlıyken ajan gönderip kuyruğu boşaltır.</summary>
-public sealed class EventReporter(string? path = null)
+public sealed class EventReporter
 {
     private const int MaxQueued = 200;
-    private string QueuePath => path ?? Paths.EventsQueueFile;
+    private static string QueuePath => Paths.EventsQueueFile;
 
     public static EventReporter Shared { get; } = new();
 

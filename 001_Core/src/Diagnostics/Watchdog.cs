@@ -7,7 +7,7 @@ namespace LordeMex.Agent.Diagnostics;
 /// servis yöneticisi kurtarma ayarıyla yeniden başlatır.</summary>
 public sealed class Watchdog : IDisposable
 {
-    public static TimeSpan MaxSilence { get; set; } = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan MaxSilence = TimeSpan.FromMinutes(10);
 
     private readonly ILogger _log;
     private readonly Timer _timer;
