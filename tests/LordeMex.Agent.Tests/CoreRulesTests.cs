@@ -99,6 +99,7 @@ public sealed class CoreRulesTests : TestHome
     [InlineData("WITH x AS (SELECT 1 a) SELECT a FROM x;", null)]
     [InlineData("SELECT 'DROP TABLE x' AS t -- DELETE", null)]
     [InlineData("SELECT 1; SELECT 2", "Birden fazla ifade yasak")]
+    [InlineData("SELECT '--' AS a; SELECT 2", "Birden fazla ifade yasak")]
     [InlineData("UPDATE t SET a = 1", "Sorgu SELECT veya WITH ile başlamalı")]
     [InlineData("SELECT * INTO kopya FROM t", "Yasak anahtar kelime: INTO")]
     [InlineData("SELECT * FROM t WHERE 1 = xp_cmdshell", "Sistem prosedürü yasak: xp_cmdshell")]

@@ -18,6 +18,8 @@ public static class SqlGuard
     static readonly Regex BlockComment = new(@"/\*.*?\*/", RegexOptions.Singleline | RegexOptions.CultureInvariant);
     static readonly Regex LineComment = new(@"--[^\n]*", RegexOptions.CultureInvariant);
     static readonly Regex Literal = new(@"N?'(?:[^']|'')*'", RegexOptions.CultureInvariant);
+    // Literal ve yorumlar tek geçişte, soldan sağa: literal içindeki "--" ya da "/*" yorum sayılmaz.
+    static readonly Regex LiteralOrComment = new($"{Literal}|{BlockComment}|{LineComment}", RegexOptions.Singleline | RegexOptions.CultureInvariant);
     static readonly Regex FirstWord = new(@"^\s*(SELECT|WITH)(?![A-Za-z0-9_])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     const RegexOptions Opt = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
     const string W = "[A-Za-z0-9_]";
@@ -39,9 +41,7 @@ public static class SqlGuard
 
     public static string Strip(string sql)
     {
-        sql = BlockComment.Replace(sql, " ");
-        sql = LineComment.Replace(sql, " ");
-        sql = Literal.Replace(sql, "''");
+        sql = LiteralOrComment.Replace(sql, m => m.Value[0] is '-' or '/' ? " " : "''");
         return sql;
     }
 }
