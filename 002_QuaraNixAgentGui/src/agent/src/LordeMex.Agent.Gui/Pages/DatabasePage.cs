@@ -84,7 +84,7 @@ internal sealed class DatabasePage : WizardPage
             // fill in the description of each ERP database in the background
             _ = DescribeAllAsync(key);
         }
-        catch (Exception ex) { ShowError("Veritabanı listesi alınamadı: " + SqlProvisioner.Friendly(ex)); }
+        catch (Exception ex) { _loadedFor = null; ShowError("Veritabanı listesi alınamadı: " + SqlProvisioner.Friendly(ex)); }
         finally { Host.SetBusy(false); }
     }
 
