@@ -4,7 +4,7 @@ using LordeMex.Agent.Gui.Pages;
 namespace LordeMex.Agent.Gui.Ui;
 
 /// <summary>
-///     <c>CysaRa.exe onizleme &lt;sahne&gt; &lt;png&gt;</c>: gerçek pencereleri örnek verilerle
+///     <c>SolvaNoYonetim.exe onizleme &lt;sahne&gt; &lt;png&gt;</c>: gerçek pencereleri örnek verilerle
 ///     açıp görüntülerini PNG olarak kaydeder.
 /// </summary>
 internal static class Preview
