@@ -33,10 +33,10 @@ public static class Program
                 return 0;
             case "":
                 if (OperatingSystem.IsWindows() && !opts.ContainsKey("evet") &&
-                    File.Exists(Path.Combine(AppContext.BaseDirectory, "SolvaNoYonetim.exe")))
+                    File.Exists(Path.Combine(AppContext.BaseDirectory, Paths.GuiExeName)))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                        Path.Combine(AppContext.BaseDirectory, "SolvaNoYonetim.exe")) { UseShellExecute = true });
+                        Path.Combine(AppContext.BaseDirectory, Paths.GuiExeName)) { UseShellExecute = true });
                     return 0;
                 }
                 goto case "kur";
@@ -147,7 +147,7 @@ public static class Program
             ContentRootPath = AppContext.BaseDirectory,
             Args = Array.Empty<string>(),
         });
-        builder.Services.AddWindowsService(o => o.ServiceName = "SolvaNo");
+        builder.Services.AddWindowsService(o => o.ServiceName = AgentInfo.ServiceName);
         if (OperatingSystem.IsWindows() && Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
         {
             AddCustomCommands(builder.Services);
@@ -209,7 +209,7 @@ public static class Program
     {
         logging.AddEventLog(s =>
         {
-            s.SourceName = "SolvaNo";
+            s.SourceName = AgentInfo.EventSource;
             s.LogName = "Application";
         });
         // Olay günlüğüne her sağlık satırı yazılmaz — yalnız uyarı üstü ya da lifecycle özetleri.

@@ -80,7 +80,7 @@ internal static class GuiActions
         }
 
         // Çalışıyorsa servise yeniden bağlanma komutu gönderilir.
-        if (!ServiceInstaller.SendControl(128)) // reconnect
+        if (!ServiceInstaller.SendControl(AgentControl.ReconnectCommand))
         {
             // Komut gönderilemezse servis yönetici olarak yeniden başlatılır.
             RunElevated("servis-yeniden-baslat", true);

@@ -23,7 +23,7 @@ internal sealed class NewCodeForm : Form
         apply ??= (string code) =>
         {
             if (!Registration.ApplyNewCode(code, null, null)) return false;
-            ServiceInstaller.SendControl(128);
+            ServiceInstaller.SendControl(AgentControl.ReconnectCommand);
             return true;
         };
 

@@ -112,7 +112,7 @@ internal static class Preview
             // Bağlantı panelden kaldırıldı: yeni panel kodu bekleniyor.
             var waitingStatus = new AgentStatus
             {
-                State = "kod_bekleniyor", StateText = AgentStatus.TextFor("kod_bekleniyor"),
+                State = AgentStatus.WaitingCode, StateText = AgentStatus.TextFor(AgentStatus.WaitingCode),
                 Version = AgentInfo.Version, ServerHost = "app.lordemex.example", ErpType = "logo",
                 Database = "ORNEKDB",
                 LastError = "Bu bilgisayarın bağlantısı panelden kaldırıldı. Paneldeki yeni bağlantı kodunu girin.",
@@ -122,7 +122,7 @@ internal static class Preview
         }
         var status = new AgentStatus
         {
-            State = error ? "baglaniyor" : "bagli", StateText = error ? "Bağlanıyor" : "Bağlı", Version = AgentInfo.Version,
+            State = error ? AgentStatus.Connecting : AgentStatus.Connected, StateText = error ? "Bağlanıyor" : "Bağlı", Version = AgentInfo.Version,
             AgentId = 12, ServerHost = "app.lordemex.example", ErpType = "logo", Database = "LOGODB",
             ConnectedSince = error ? null : now.AddHours(-26).AddMinutes(-14),
             LastQueryAt = now.AddMinutes(-3), QueriesOk = 1284, QueriesFailed = error ? 3 : 0,

@@ -156,27 +156,27 @@ internal sealed class StatusForm : Form
             color = Theme.StateColor(status.State);
             state = status.State switch
             {
-                "bagli" => "Bağlı",
-                "baglaniyor" => "Bağlanıyor…",
-                "guncelleniyor" => "Güncelleniyor…",
-                "kurulmamis" => "Kurulum tamamlanmamış",
-                "kod_bekleniyor" => "Yeni bağlantı kodu bekleniyor",
-                "hata" => "Bağlantı hatası",
+                AgentStatus.Connected => "Bağlı",
+                AgentStatus.Connecting => "Bağlanıyor…",
+                AgentStatus.Updating => "Güncelleniyor…",
+                AgentStatus.NotConfigured => "Kurulum tamamlanmamış",
+                AgentStatus.WaitingCode => "Yeni bağlantı kodu bekleniyor",
+                AgentStatus.Error => "Bağlantı hatası",
                 _ => status.StateText,
             };
             detail = status.State switch
             {
-                "bagli" => "Ajan LordeMex'ye bağlı; raporlar bu bilgisayar üzerinden çalışıyor.",
-                "baglaniyor" when status.NextRetryAt is { } r && r > DateTimeOffset.Now =>
+                AgentStatus.Connected => "Ajan LordeMex'ye bağlı; raporlar bu bilgisayar üzerinden çalışıyor.",
+                AgentStatus.Connecting when status.NextRetryAt is { } r && r > DateTimeOffset.Now =>
                     $"Yeniden deneme: {Math.Max(1, (int)(r - DateTimeOffset.Now).TotalSeconds)} sn",
-                "baglaniyor" => "Sunucuya bağlanılıyor.",
-                "guncelleniyor" => status.UpdateMessage ?? "Yeni sürüm kuruluyor.",
+                AgentStatus.Connecting => "Sunucuya bağlanılıyor.",
+                AgentStatus.Updating => status.UpdateMessage ?? "Yeni sürüm kuruluyor.",
                 _ => status.LastError ?? "",
             };
         }
 
         // Yeni kod bekleniyorsa düğme yeni kod girişini açar.
-        _waiting = status != null && status.IsFresh && status.State == "kod_bekleniyor";
+        _waiting = status != null && status.IsFresh && status.State == AgentStatus.WaitingCode;
         _reconnect.Text = _waiting ? "Yeni kod gir…" : "Yeniden bağlan";
 
         // "Yeniden bağlan" servisi kısa durdurup başlatıyor; bunu da "Servis
@@ -199,7 +199,7 @@ internal sealed class StatusForm : Form
         _values["db"].Text = status?.Database != null
             ? $"{status.Database}  ({(status.ErpType == "nebim" ? "Nebim V3" : status.ErpType == "logo" ? "Logo" : status.ErpType)})"
             : "—";
-        _values["since"].Text = status?.ConnectedSince is { } since && status.State == "bagli"
+        _values["since"].Text = status?.ConnectedSince is { } since && status.State == AgentStatus.Connected
             ? Human(DateTimeOffset.Now - since) + $"  ({since.LocalDateTime:dd.MM.yyyy HH:mm})"
             : "—";
         _values["query"].Text = status?.LastQueryAt is { } q
@@ -215,10 +215,10 @@ internal sealed class StatusForm : Form
         };
 
         if (status?.LastError is { } err && status.LastErrorAt is { } at
-            && (status.State != "bagli" || DateTimeOffset.Now - at < TimeSpan.FromHours(24)))
+            && (status.State != AgentStatus.Connected || DateTimeOffset.Now - at < TimeSpan.FromHours(24)))
         {
             _error.Show($"Son hata ({at.LocalDateTime:dd.MM.yyyy HH:mm}): {err}",
-                status.State != "bagli" ? Callout.Kind.Error : Callout.Kind.Warning);
+                status.State != AgentStatus.Connected ? Callout.Kind.Error : Callout.Kind.Warning);
         }
         else _error.Visible = false;
     }

@@ -9,7 +9,7 @@ namespace LordeMex.Agent.Setup;
 [SupportedOSPlatform("windows")]
 public static class ServiceInstaller
 {
-    public static string InstalledExe => Path.Combine(Paths.InstallDir, "SolvaNo.exe");
+    public static string InstalledExe => Path.Combine(Paths.InstallDir, Paths.ServiceExeName);
 
     public static bool IsAdmin()
     {
@@ -17,12 +17,12 @@ public static class ServiceInstaller
         return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
-    public static bool Exists() => Sc("query", "SolvaNo").Code == 0;
+    public static bool Exists() => Sc("query", AgentInfo.ServiceName).Code == 0;
 
     /// <summary>"STOPPED"/"START_PENDING"/"RUNNING"/... ya da hiç kurulu değilse null.</summary>
     public static string? State()
     {
-        var (code, output) = Sc("query", "SolvaNo");
+        var (code, output) = Sc("query", AgentInfo.ServiceName);
         if (code != 0) return null;
         foreach (var line in output.Split('\n'))
         {
@@ -40,8 +40,8 @@ public static class ServiceInstaller
     {
         try
         {
-            if (!System.Diagnostics.EventLog.SourceExists("SolvaNo"))
-                System.Diagnostics.EventLog.CreateEventSource("SolvaNo", "Application");
+            if (!System.Diagnostics.EventLog.SourceExists(AgentInfo.EventSource))
+                System.Diagnostics.EventLog.CreateEventSource(AgentInfo.EventSource, "Application");
             return null;
         }
         catch (Exception ex) { return "Olay günlüğü kaynağı oluşturulamadı: " + ex.Message; }
@@ -65,7 +65,7 @@ public static class ServiceInstaller
         Directory.CreateDirectory(Paths.InstallDir);
         var here = AppContext.BaseDirectory.TrimEnd('\\', '/');
         if (!string.Equals(Path.GetFullPath(here), Path.GetFullPath(Paths.InstallDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
-            && File.Exists(Path.Combine(here, "SolvaNo.exe")))
+            && File.Exists(Path.Combine(here, Paths.ServiceExeName)))
         {
             foreach (var file in Directory.GetFiles(here, "*", SearchOption.AllDirectories))
             {
@@ -84,29 +84,29 @@ public static class ServiceInstaller
         var binPath = $"\"{InstalledExe}\" servis";
         if (Exists())
         {
-            var (code, output) = Sc("config", "SolvaNo", "binPath=", binPath, "start=", "delayed-auto",
-                "obj=", "LocalSystem", "DisplayName=", "LordeMex Ajanı");
+            var (code, output) = Sc("config", AgentInfo.ServiceName, "binPath=", binPath, "start=", "delayed-auto",
+                "obj=", "LocalSystem", "DisplayName=", AgentInfo.DisplayName);
             if (code != 0 && warn != null) warn("Servis ayarları güncellenemedi (mevcut ayarlarla devam): " + output.Trim());
         }
         else
         {
-            Check(Sc("create", "SolvaNo", "binPath=", binPath, "start=", "delayed-auto",
-                "obj=", "LocalSystem", "DisplayName=", "LordeMex Ajanı"), "sc create");
+            Check(Sc("create", AgentInfo.ServiceName, "binPath=", binPath, "start=", "delayed-auto",
+                "obj=", "LocalSystem", "DisplayName=", AgentInfo.DisplayName), "sc create");
         }
-        Sc("description", "SolvaNo", "LordeMex rapor ajanı: ERP veritabanından yalnız imzalı SELECT sorgularını çalıştırır, sonucu şifreli bağlantıyla app.raporlama.example'a gönderir. Kendini otomatik günceller.");
+        Sc("description", AgentInfo.ServiceName, "LordeMex rapor ajanı: ERP veritabanından yalnız imzalı SELECT sorgularını çalıştırır, sonucu şifreli bağlantıyla app.raporlama.example'a gönderir. Kendini otomatik günceller.");
         EnsureRecoveryOptions();
         Start(TimeSpan.FromSeconds(30));
     }
 
     public static void EnsureRecoveryOptions()
     {
-        Sc("failure", "SolvaNo", "reset=", "86400", "actions=", "restart/60000/restart/60000/restart/300000");
-        Sc("failureflag", "SolvaNo", "1");
+        Sc("failure", AgentInfo.ServiceName, "reset=", "86400", "actions=", "restart/60000/restart/60000/restart/300000");
+        Sc("failureflag", AgentInfo.ServiceName, "1");
     }
 
     public static void Start(TimeSpan? timeout = null)
     {
-        var (code, output) = Sc("start", "SolvaNo");
+        var (code, output) = Sc("start", AgentInfo.ServiceName);
         if (code != 0 && !output.Contains("1056")) // zaten çalışıyor
             throw new InvalidOperationException("Servis başlatılamadı: " + output.Trim());
         WaitFor("RUNNING", timeout ?? TimeSpan.FromSeconds(30));
@@ -114,7 +114,7 @@ public static class ServiceInstaller
 
     public static void Stop(TimeSpan? timeout = null)
     {
-        Sc("stop", "SolvaNo");
+        Sc("stop", AgentInfo.ServiceName);
         WaitFor("STOPPED", timeout ?? TimeSpan.FromSeconds(30));
     }
 
@@ -122,11 +122,11 @@ public static class ServiceInstaller
     {
         if (!Exists()) return;
         Stop();
-        Check(Sc("delete", "SolvaNo"), "sc delete");
+        Check(Sc("delete", AgentInfo.ServiceName), "sc delete");
     }
 
     /// <summary>Çalışan servise sc.exe ile kontrol kodu gönderir.</summary>
-    public static bool SendControl(int code) => Sc("control", "SolvaNo", code.ToString()).Code == 0;
+    public static bool SendControl(int code) => Sc("control", AgentInfo.ServiceName, code.ToString()).Code == 0;
 
     private static void WaitFor(string state, TimeSpan timeout)
     {

@@ -299,8 +299,7 @@ public sealed class SetupSession
             try
             {
                 await client.ConnectAsync( ct );
-                var version = Erp!.SqlVersion;
-                var id = await client.EnrollAsync( tokenPlain, kp, new( Erp.ErpType, version, Erp.Label ), ct );
+                var id = await client.EnrollAsync( tokenPlain, kp, new( Erp!.ErpType, Erp.SqlVersion, Erp.Label ), ct );
 
                 var state = new AgentState { AgentId = id, ServerUrl = cfg.ServerUrl, EnrolledAt = DateTimeOffset.Now };
                 kp.StoreInto( state );
@@ -369,11 +368,11 @@ public sealed class SetupSession
             {
                 st = AgentStatus.TryRead();
 
-                if( st is { State: "bagli" } && st.UpdatedAt >= since )
+                if( st is { State: AgentStatus.Connected } && st.UpdatedAt >= since )
                     return $"Bağlı — ajan no {st.AgentId}";
 
                 // Açık bir kalıcı durum görünürse yalnız güncel yazılıysa bekleme anlamsız.
-                if( st is { State: "hata" or "kurulmamis" } && st.UpdatedAt >= since )
+                if( st is { State: AgentStatus.Error or AgentStatus.NotConfigured } && st.UpdatedAt >= since )
                     throw new InvalidOperationException( st.LastError ?? st.StateText );
 
                 await Task.Delay( 1000, ct );

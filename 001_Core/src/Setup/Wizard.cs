@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net.Http;
 using System.Net.WebSockets;
-using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging.Abstractions;
 using LordeMex.Agent.Core;
@@ -65,7 +64,7 @@ public sealed class Wizard
             while (true)
             {
                 token = Opt("token", () => ConsoleUi.Ask("Token")).Trim();
-                if (Regex.IsMatch(token, @"^ppenr_[A-Za-z0-9_-]{16,128}$")) break;
+                if (SetupSession.TokenRe.IsMatch(token)) break;
                 ConsoleUi.Err("Token ppenr_ ile başlamalı (panelden kopyalayın).");
                 if (NonInteractive) return 2;
             }

@@ -152,14 +152,14 @@ public sealed partial class UpdateService : BackgroundService
         var extracted = System.IO.Path.Combine(dir, "dosyalar");
         UpdateFiles.SafeExtract(zip, extracted);          // yol tuzağı kontrolü burada
 
-        var newExe = System.IO.Path.Combine(extracted, "SolvaNo.exe");
+        var newExe = System.IO.Path.Combine(extracted, Paths.ServiceExeName);
         if (!File.Exists(newExe)) throw new InvalidDataException("Pakette SolvaNo.exe yok");
         if (!install) return $"İndirildi ve doğrulandı: {extracted}";
         if (!OperatingSystem.IsWindows()) return $"Windows dışı: güncelleme uygulanmadı ({extracted})";
 
         // Güncelleyici servisi durdurmadan önce durum buradan yazılır; başarısızlıkta önceki duruma dönülür.
-        var prevState = "baslatiliyor";
-        StatusWriter.Shared.Update(s => { prevState = s.State; s.State = "guncelleniyor"; s.UpdateState = "kuruluyor"; s.UpdateMessage = $"{m.Version} kuruluyor; servis birkaç saniye içinde yeniden başlayacak"; }, force: true);
+        var prevState = AgentStatus.Starting;
+        StatusWriter.Shared.Update(s => { prevState = s.State; s.State = AgentStatus.Updating; s.UpdateState = "kuruluyor"; s.UpdateMessage = $"{m.Version} kuruluyor; servis birkaç saniye içinde yeniden başlayacak"; }, force: true);
 
         _log.LogInformation("Güncelleyici başlatılıyor: {Version}", m.Version);
         var psi = new ProcessStartInfo(newExe)

@@ -136,7 +136,7 @@ public static class Updater
         {
             status = AgentStatus.TryRead();
             if (status is not null && status.Version == version && status.UpdatedAt > since &&
-                status.State != "guncelleniyor")
+                status.State != AgentStatus.Updating)
                 break;                                   // sıradan çalışılan duruma geçti
             status = null;
             Thread.Sleep(2000);
