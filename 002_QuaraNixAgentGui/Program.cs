@@ -111,7 +111,7 @@ internal static class Program
             // Klasörler hazırlanamazsa da sihirbaz açılmalı.
         }
 
-        using var provider = new FileLoggerProvider(Paths.LogDir, LogLevel.Information, "kurulum", 10485760L, 104857600L, 14);
+        using var provider = new FileLoggerProvider(Paths.LogDir, LogLevel.Information, "kurulum", 10L * 1024 * 1024, 100L * 1024 * 1024, 14);
         var log = provider.CreateLogger("LordeMex.Kurulum");
         log.LogInformation("Kurulum sihirbazı açıldı: {Version}, {Os}, kullanıcı {User}",
             AgentInfo.Version, AgentInfo.OsDescription, Environment.UserName);

@@ -43,7 +43,7 @@ internal sealed class DemoBackend : ISetupBackend
     {
         await Task.Delay(300, ct);
         Server = server!;
-        if ((FailWindows) && user == null)
+        if (FailWindows && user == null)
             return new ConnectOutcome(true, false,
                 @"ORNEK\muhasebe ile bağlanıldı ama bu hesap SQL kullanıcısı oluşturamıyor. sa ya da sysadmin yetkili bir SQL hesabı girin.");
         return new ConnectOutcome(true, true,

@@ -65,7 +65,7 @@ internal sealed class WizardForm : Form
         _pages =
         [
             new WelcomePage(this),
-            new Pages.TokenPage(this),
+            new TokenPage(this),
             new SqlServerPage(this),
             new DatabasePage(this),
             new InstallPage(this),

@@ -75,8 +75,7 @@ public sealed class RequestHandler
                 throw new AgentRejectException("guard", why2);
 
             // 4) Parametreler
-            var given = msg.TryGetProperty("params", out var pEl) ? pEl : default;
-            var paramsEl = given;
+            var paramsEl = msg.TryGetProperty("params", out var pEl) ? pEl : default;
 
             // 5) Logo yer tutucuları: "identifier" konumundaki parametre varsa firma/dönem tanımla
             IReadOnlyList<LogoFirm>? firms = null;
@@ -84,7 +83,7 @@ public sealed class RequestHandler
                 firms = await LogoFirmsAsync(ct);
 
             var bound = ParamBinder.Bind(sqlText, schema, paramsEl,
-                (name, g, _done) => ResolveIdentifier(name, g, _done, firms));
+                (name, g, done) => ResolveIdentifier(name, g, done, firms));
 
             // 6) Çalıştır
             var (timeout, maxRows) = Limits(msg);

@@ -43,7 +43,7 @@ public sealed class ParamBinder
         foreach (var (name, spec) in slots.Where(s => Str(s.Spec, "placement") == "identifier").OrderBy(s => s.Name == "P" ? 1 : 0))
         {
             if (!NameRe.IsMatch(name)) throw new AgentRejectException("bad_param_name", $"Geçersiz parametre adı: {name}");
-            var raw = provided.TryGetValue(name, out var jelts) && jelts.ValueKind != JsonValueKind.Null ? AsString(jelts) : null;
+            var raw = provided.TryGetValue(name, out var given) && given.ValueKind != JsonValueKind.Null ? AsString(given) : null;
             var resolved = identifierResolver(name, raw, identifiers);
             if (resolved.Length is > 4 or 0 || !resolved.All(char.IsAsciiDigit))
                 throw new AgentRejectException("bad_identifier", $"{name} yalnız rakam olabilir");
@@ -57,9 +57,8 @@ public sealed class ParamBinder
         foreach (var (name, spec) in slots.Where(s => Str(s.Spec, "placement") != "identifier"))
         {
             if (!NameRe.IsMatch(name)) throw new AgentRejectException("bad_param_name", $"Geçersiz parametre adı: {name}");
-            JsonElement v;
             var type = Str(spec, "type") ?? "string";
-            provided.TryGetValue(name, out v);
+            provided.TryGetValue(name, out var v);
             list.Add(Make(name, type, v, Str(spec, "pattern")));
         }
 
@@ -70,8 +69,7 @@ public sealed class ParamBinder
             resolvedIdentifiersInline = resolvedIdentifiersInline.Replace("{{" + name + "}}", value, StringComparison.Ordinal);
         if (resolvedIdentifiersInline.Contains("{{", StringComparison.Ordinal))
             throw new AgentRejectException("unresolved_placeholder", "Doldurulmamış yer tutucu var");
-        var outSql = resolvedIdentifiersInline;
-        return new Bound(outSql, list, identifiers);
+        return new Bound(resolvedIdentifiersInline, list, identifiers);
     }
 
     private static SqlParameter Make(string name, string type, JsonElement v, string? pattern)

@@ -20,12 +20,12 @@ public static class SqlGuard
     static readonly Regex Literal = new(@"N?'(?:[^']|'')*'", RegexOptions.CultureInvariant);
     // Literal ve yorumlar tek geçişte, soldan sağa: literal içindeki "--" ya da "/*" yorum sayılmaz.
     static readonly Regex LiteralOrComment = new($"{Literal}|{BlockComment}|{LineComment}", RegexOptions.Singleline | RegexOptions.CultureInvariant);
-    static readonly Regex FirstWord = new(@"^\s*(SELECT|WITH)(?![A-Za-z0-9_])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    static readonly Regex FirstWord = new(@"^\s*(SELECT|WITH)(?![A-Za-z0-9_])", Opt);
     const RegexOptions Opt = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
     const string W = "[A-Za-z0-9_]";
     static readonly Regex ForbiddenRe = new($@"(?<!{W})({string.Join('|', Forbidden)})(?!{W})", Opt);
     // xp_/sp_ önekli sistem prosedürleri, kelime sınırıyla.
-    static readonly Regex SysProc = new($@"(?<![A-Za-z0-9_])(xp_|sp_)[A-Za-z0-9_]+", Opt);
+    static readonly Regex SysProc = new($@"(?<!{W})(xp_|sp_){W}+", Opt);
 
     /// Yorum/literal temizlenmiş SQL'i inceler. Engel yoksa null, varsa sebep döner.
     public static string? Check(string sql)
@@ -39,9 +39,6 @@ public static class SqlGuard
         return null;
     }
 
-    public static string Strip(string sql)
-    {
-        sql = LiteralOrComment.Replace(sql, m => m.Value[0] is '-' or '/' ? " " : "''");
-        return sql;
-    }
+    public static string Strip(string sql) =>
+        LiteralOrComment.Replace(sql, m => m.Value[0] is '-' or '/' ? " " : "''");
 }
