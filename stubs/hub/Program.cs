@@ -1,5 +1,5 @@
 // stubs/hub — panel sunucusunun yerine geçen deneme sunucusu (stand-in); gerçek panel sunucusu DEĞİLDİR.
-// Yalnız 127.0.0.1'de dinler. Yaptıkları (../shared/notes/protocol.md):
+// Yalnız 127.0.0.1'de dinler. Yaptıkları:
 //  - /agent WebSocket: challenge, komut satırındaki kodlarla kayıt (her kod bir kez), Ed25519 imza denetimi,
 //    auth -> ready ya da auth_error; bağlı ajanların events çerçevelerini olay günlüğüne yazar.
 //  - /control: bir ajana tek mesaj (query/discover/ping) gönderip yanıtını döndürür, ajanı iptal eder,

@@ -7,7 +7,7 @@ using LordeMex.Agent.Sql;
 
 namespace LordeMex.Agent.Protocol;
 
-/// <summary>Hub'dan gelen sunucu mesajlarını işler (RUNBOOK §2-§6).</summary>
+/// <summary>Hub'dan gelen sunucu mesajlarını işler.</summary>
 public sealed class RequestHandler
 {
     private readonly AgentConfig _cfg;
@@ -32,7 +32,7 @@ public sealed class RequestHandler
 
     public string ErpType => _cfg.ErpType;
 
-    // ===== query (RUNBOOK §2) ================================================
+    // ===== query ================================================
 
     public async Task<Dictionary<string, object?>> HandleQueryAsync(JsonElement msg, CancellationToken ct)
     {
@@ -134,7 +134,7 @@ public sealed class RequestHandler
         }
     }
 
-    // ===== discover (RUNBOOK §3) ============================================
+    // ===== discover ============================================
 
     public async Task<Dictionary<string, object?>> HandleDiscoverAsync(JsonElement msg, CancellationToken ct)
     {
@@ -320,7 +320,7 @@ public sealed class RequestHandler
             ? p.GetString() : null;
 }
 
-/// <summary>Ed25519 imza denetimi (RUNBOOK §7). Şablonun ÇALIŞTIRILAN metnini imzalı metinle karşılaştırır.</summary>
+/// <summary>Ed25519 imza denetimi. Şablonun ÇALIŞTIRILAN metnini imzalı metinle karşılaştırır.</summary>
 public sealed class TemplateVerifier
 {
     // Üretim yayıncı açık anahtarı.
@@ -389,7 +389,7 @@ public sealed class TemplateVerifier
     }
 }
 
-/// <summary>Her şablon kodu için son çalıştırılan sürüm — eski (imzalı) sürüm geri verilemez (RUNBOOK §7.2).</summary>
+/// <summary>Her şablon kodu için son çalıştırılan sürüm — eski (imzalı) sürüm geri verilemez.</summary>
 public sealed class VersionGuard
 {
     private readonly string _path;
