@@ -240,13 +240,13 @@ public static class Program
         {
             Console.WriteLine("Servis       : " + (ServiceInstaller.State() ?? "kurulu değil"));
         }
-        var logs = Directory.Exists(Paths.LogDir)
+        var lastLog = Directory.Exists(Paths.LogDir)
             ? Directory.GetFiles(Paths.LogDir, "ajan-*.log").OrderDescending().FirstOrDefault()
             : null;
-        if (logs != null)
+        if (lastLog != null)
         {
-            Console.WriteLine("Son günlük   : " + logs);
-            using var fs = new FileStream(logs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            Console.WriteLine("Son günlük   : " + lastLog);
+            using var fs = new FileStream(lastLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var sr = new StreamReader(fs);
             foreach (var line in sr.ReadToEnd().Split('\n').Where(x => x.Length > 0).TakeLast(10))
             {
