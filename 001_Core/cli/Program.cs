@@ -16,7 +16,7 @@ public static class Program
     public static async Task<int> Main(string[] args)
     {
         // İlk argüman komut değilse (örn. sadece --evet) komutsuz kullanım say.
-        var cmd = args.Length > 0 && args[0].StartsWith("--") ? "" : (args.Length > 0 ? args[0].ToLowerInvariant() : "");
+        var cmd = args.Length > 0 && args[0].StartsWith("--") && args[0] != "--version" ? "" : (args.Length > 0 ? args[0].ToLowerInvariant() : "");
         var rest = args.Skip(cmd == "" ? 0 : 1).ToArray();
         var opts = ParseOpts(rest);
 

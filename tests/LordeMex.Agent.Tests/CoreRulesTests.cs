@@ -1,10 +1,12 @@
 using System.IO.Compression;
 using System.Text.Json;
 using LordeMex.Agent.Core;
+using LordeMex.Agent.Logging;
 using LordeMex.Agent.Protocol;
 using LordeMex.Agent.Sql;
 using LordeMex.Agent.Update;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Logging;
 
 namespace LordeMex.Agent.Tests;
 
@@ -14,6 +16,7 @@ public sealed class CliCommandTests : TestHome
     public async Task Version_help_and_unknown_command()
     {
         Assert.Equal((0, AgentInfo.Version), ((await Cli("surum")).Code, (await Cli("surum")).Output.Trim()));
+        Assert.Equal((0, AgentInfo.Version), ((await Cli("--version")).Code, (await Cli("--version")).Output.Trim()));
         var help = await Cli("yardim");
         Assert.Equal(0, help.Code);
         Assert.Contains("sql-betigi", help.Output);
@@ -89,6 +92,21 @@ public sealed class CliCommandTests : TestHome
         Assert.Equal(AgentStatus.Stopped, AgentStatus.TryRead()?.State);
         Assert.NotEmpty(Directory.GetFiles(Paths.LogDir, "ajan-*.log"));
         Assert.Contains("başlatıldı", await output);
+    }
+
+    [Fact]
+    public void Log_keeps_writing_after_the_next_file_fails_to_open()
+    {
+        using (var logs = new FileLoggerProvider(Paths.LogDir, LogLevel.Information, "ajan", 10))
+        {
+            var log = logs.CreateLogger("Deneme");
+            log.LogInformation("ilk satır");
+            var next = Directory.CreateDirectory(Path.Combine(Paths.LogDir, $"ajan-{DateTime.Now:yyyyMMdd}_1.log"));
+            log.LogInformation("yazılamayan satır");
+            next.Delete();
+            log.LogInformation("sonraki satır");
+        }
+        Assert.Contains("sonraki satır", string.Concat(Directory.GetFiles(Paths.LogDir, "ajan-*.log").Select(File.ReadAllText)));
     }
 }
 

@@ -85,6 +85,19 @@ public sealed class UpdateTests : TestHome
         Assert.False(UpdateVerifier.ShouldInstall(m, "9.1.0-beta", ["9.1.0"]));
         Assert.False(UpdateVerifier.ShouldInstall(m, "0.1.9", []));         // min_from 0.2.0
         Assert.True(SemVer.Parse("9.1.0-beta") < SemVer.Parse("9.1.0"));
+        Assert.True(UpdateVerifier.ShouldInstall(UpdateVerifier.Verify(Envelope(key, Manifest(version: "9.1.0-rc.10")), keys).Manifest!, "9.1.0-rc.9", []));
+    }
+
+    [Fact]
+    public void Updater_leaves_a_lock_it_does_not_own()
+    {
+        Directory.CreateDirectory(Paths.UpdatesDir);
+        var lockPath = Path.Combine(Paths.UpdatesDir, "uygulaniyor.lock");
+        File.WriteAllText(lockPath, "1");
+#pragma warning disable CA1416 // guncelle-uygula yalnız Windows'ta çağrılır; buradaki yol kaynak klasör denetiminde döner
+        Assert.Equal(2, Updater.Run(new()));
+#pragma warning restore CA1416
+        Assert.True(File.Exists(lockPath));
     }
 
     /// <summary>İlk yanıtı yarıda keser; istenen Range başlıklarını kaydeder.</summary>

@@ -71,6 +71,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
     private void Open(string day)
     {
         _writer?.Dispose();
+        _writer = null;
         if (_day != day) { _day = day; _part = 0; }
         string path;
         while (true)

@@ -32,7 +32,16 @@ public readonly record struct SemVer(int Major, int Minor, int Patch, string? Pr
         if (c != 0 || Pre == o.Pre) return c;
         if (Pre is null) return 1;
         if (o.Pre is null) return -1;
-        return string.CompareOrdinal(Pre, o.Pre);
+        // Önsürüm noktalarla bölünür; sayısal parçalar sayı olarak, diğerleri metin olarak karşılaştırılır.
+        var a = Pre.Split('.');
+        var b = o.Pre.Split('.');
+        for (var i = 0; i < Math.Min(a.Length, b.Length) && c == 0; i++)
+        {
+            var an = int.TryParse(a[i], NumberStyles.None, CultureInfo.InvariantCulture, out var x);
+            var bn = int.TryParse(b[i], NumberStyles.None, CultureInfo.InvariantCulture, out var y);
+            c = an && bn ? x.CompareTo(y) : an != bn ? (an ? -1 : 1) : string.CompareOrdinal(a[i], b[i]);
+        }
+        return c != 0 ? c : a.Length.CompareTo(b.Length);
     }
 
     public static bool operator <(SemVer a, SemVer b) => a.CompareTo(b) < 0;

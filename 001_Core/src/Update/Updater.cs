@@ -29,6 +29,7 @@ public static class Updater
         var source = AppContext.BaseDirectory.TrimEnd('\\', '/');
         var updatesDir = System.IO.Path.GetFullPath(Paths.UpdatesDir).TrimEnd('\\') + "\\";
         var lockPath = System.IO.Path.Combine(Paths.UpdatesDir, "uygulaniyor.lock");
+        var lockOwned = false;
 
         try
         {
@@ -46,6 +47,7 @@ public static class Updater
                 return 3;
             }
             System.IO.File.WriteAllText(lockPath, Environment.ProcessId.ToString());
+            lockOwned = true;
 
             Thread.Sleep(3000);
 
@@ -116,13 +118,13 @@ public static class Updater
                 if (st is not null && !st.Contains("RUNNING"))
                     ServiceInstaller.Start(TimeSpan.FromSeconds(60));
             }
-            catch { }
+            catch (Exception se) { log.LogCritical(se, "Servis yeniden başlatılamadı"); }
             try { UpdateFiles.WriteResult(new UpdateResult { Ok = false, From = from, To = version, Error = Scrubber.Scrub(e.Message, 300) }); } catch { }
             return 1;
         }
         finally
         {
-            try { System.IO.File.Delete(lockPath); } catch { }
+            if (lockOwned) try { System.IO.File.Delete(lockPath); } catch { }
             logs.Flush(TimeSpan.FromSeconds(2));
         }
     }
