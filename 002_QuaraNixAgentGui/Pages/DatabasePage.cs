@@ -103,7 +103,7 @@ internal sealed class DatabasePage : WizardPage
 
     private async Task OnSelectAsync()
     {
-        if (_list.SelectedItems.Count == 0 || _list.SelectedItems[0].Tag is not DbInfo db) return;
+        if (_list.SelectedItems.Count == 0 || _list.SelectedItems[0] is not { Tag: DbInfo db } item) return;
         int seq = ++_detectSeq;
         _erp = null;
         _firm.Visible = _firmLabel.Visible = false;
@@ -127,7 +127,7 @@ internal sealed class DatabasePage : WizardPage
             _detected.ForeColor = Theme.Green;
             _detected.Text = erp.ErpType == "logo"
                 ? $"✓ {erp.Label} — {erp.LogoFirms.Count} firma, {erp.LogoFirms.Sum(f => f.Periods.Count)} dönem bulundu"
-                : $"✓ {erp.Label} — {_list.SelectedItems[0].Text}";
+                : $"✓ {erp.Label} — {item.Text}";
             if (erp.ErpType == "logo" && erp.LogoFirms.Count > 0)
             {
                 _firm.Items.Clear();

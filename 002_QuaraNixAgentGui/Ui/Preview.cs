@@ -36,6 +36,7 @@ internal static class Preview
 
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new Point(40, 30);
+        var saved = false;
 
         form.Shown += async (_, _) =>
         {
@@ -48,6 +49,7 @@ internal static class Preview
                 form.DrawToBitmap(bmp, new Rectangle(Point.Empty, form.Size));
                 Directory.CreateDirectory(Path.GetDirectoryName(output)!);
                 bmp.Save(output, System.Drawing.Imaging.ImageFormat.Png);
+                saved = true;
                 // --bekle ile pencere bir süre daha açık kalır.
                 if (args.Contains("--bekle")) await Task.Delay(2500);
             }
@@ -59,7 +61,7 @@ internal static class Preview
         };
 
         Application.Run(form);
-        return File.Exists(output) ? 0 : 1;
+        return saved ? 0 : 1;
     }
 
     private static WizardForm WizardDemo(string scene) => new(new DemoBackend
